@@ -381,7 +381,7 @@ internal sealed class SortingNetwork {
       long token = p.ReadLong(); ZDOID id = p.ReadZDOID(); bool ok = p.ReadBool(); var tx = transaction;
       // A failure reply is still accepted in the Ready phase, but a success is taken only while
       // the pair is preparing.
-      if (tx == null || tx.Token != token || !tx.Chests.TryGetValue(id, out var entry) || entry.Owner != sender || (tx.Guard.Phase != LeasePhase.Prepare && (ok || tx.Guard.Phase != LeasePhase.Ready))) return;
+      if (tx == null || tx.Token != token || !tx.Chests.TryGetValue(id, out var entry) || entry.Owner != sender || (tx.Guard.Phase != LeasePhase.Preparing && (ok || tx.Guard.Phase != LeasePhase.Ready))) return;
       if (!ok) { tx.Failed = true; return; }
       var z = world.GetZDO(id); uint owner = p.ReadUInt(), data = p.ReadUInt(); int width = p.ReadInt(), height = p.ReadInt(); byte[] before = p.ReadByteArray(); string rules = p.ReadString();
       // The reported snapshot is bounded: at most 1 MiB of item bytes, each side 1 to 256, and at
