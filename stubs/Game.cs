@@ -83,10 +83,13 @@ public sealed class Inventory
             if (m_inventory.Any(i => i.m_gridPos.Equals(pos))) continue;
             var copy = item.Clone(); copy.m_stack = Math.Min(item.m_stack - moved, max); copy.m_gridPos = pos; m_inventory.Add(copy); moved += copy.m_stack;
         }
-        if (from == null) return moved;
-        item.m_stack -= moved;
-        if (item.m_stack == 0) from.m_inventory.Remove(item);
-        if (moved > 0) { from.Changed(false, false); Changed(false, false); }
+        if (from != null)
+        {
+            item.m_stack -= moved;
+            if (item.m_stack == 0) from.m_inventory.Remove(item);
+            if (moved > 0) from.Changed(false, false);
+        }
+        if (moved > 0) Changed(false, false);
         return moved;
     }
 

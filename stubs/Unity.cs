@@ -52,7 +52,7 @@ namespace UnityEngine
 
         private static GameObject Copy(GameObject original, Transform parent, Dictionary<Object, Object> copies)
         {
-            var copy = new GameObject(original.name, true) { activeSelf = original.activeSelf };
+            var copy = new GameObject(original.name, true); copy.SetActive(original.activeSelf);
             copies[original] = copy;
             foreach (var component in original.components)
             {
@@ -72,7 +72,7 @@ namespace UnityEngine
     {
         internal static readonly List<GameObject> all = new();
         internal readonly List<Component> components = new();
-        internal bool activeSelf = true;
+        public bool activeSelf { get; private set; } = true;
         public Transform transform { get; internal set; }
         public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         internal GameObject(string name, bool copy) { this.name = name; all.Add(this); }
