@@ -83,8 +83,6 @@ public sealed class ZDO
     }
     private T Get<T>(int hash, T fallback) => values.TryGetValue(hash, out var value) && value is T t ? t : fallback;
     public void Set(string name, string value) => Store(name.GetStableHashCode(), value);
-    public void Set(string name, long value) => Store(name.GetStableHashCode(), value);
-    public void Set(int hash, string value) => Store(hash, value);
     public void Set(int hash, int value) => Store(hash, value);
     public void Set(int hash, long value) => Store(hash, value);
     public void Set(int hash, bool value) => Store(hash, value);
@@ -242,7 +240,6 @@ public sealed class ZNetView : MonoBehaviour
     /// <summary>Takes the ZDO that the host made for this object, at that ZDO's position.</summary>
     private void Awake() { m_zdo = s_initZDO; s_initZDO = null; m_functions = new(); transform.position = m_zdo.GetPosition(); }
     public ZDO GetZDO() => m_zdo;
-    public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => m_zdo.IsOwner();
     public void Register(string name, Action<long> f) => m_functions[name] = f;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = f;

@@ -1,5 +1,6 @@
-// Stand-in for the Unity engine's core (UnityEngine): objects, components, their lifetime and the
-// frame loop, written from HearthSort's calls. It renders nothing; the host drives it (World.cs).
+// Stand-in for the Unity engine's core (UnityEngine): objects, components and their lifetime, input
+// and time, written from HearthSort's calls. It renders nothing; the host's frame loop (World.cs)
+// drives it.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -182,7 +183,6 @@ namespace UnityEngine
         public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
         public static Vector2 operator *(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
-        public override string ToString() => $"({x}, {y})";
     }
 
     public struct Vector3
@@ -196,7 +196,6 @@ namespace UnityEngine
         public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator *(Vector3 a, float f) => new(a.x * f, a.y * f, a.z * f);
-        public override string ToString() => $"({x}, {y}, {z})";
     }
 
     public struct Color
