@@ -33,6 +33,8 @@ public class ProtectTests : Host
         Assert.False(piece.ApplyDamage(5));
         Assert.Equal(100, piece.m_health);
         Assert.False(chest.CanBeRemoved());
+        piece.RPC_Remove(0); ZDOMan.instance.DestroyZDO(Data(chest)); Data(chest).SetOwner(4242);
+        Assert.True(chest && Data(chest).IsValid() && Data(chest).IsOwner());
 
         var told = Capture(() => chest.GetComponent<ZNetView>().InvokeRPC("RPC_RequestOpen", World.PlayerID));
         Assert.Contains("[Message] This chest is in use.", told);
