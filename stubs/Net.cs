@@ -55,7 +55,6 @@ public static class ZDOVars
 
 public sealed class ZDO
 {
-    private static readonly Type[] Types = { typeof(int), typeof(long), typeof(float), typeof(bool), typeof(string), typeof(byte[]) };
     private readonly Dictionary<int, object> values = new();
     private int prefab;
     private long owner;
@@ -95,7 +94,8 @@ public sealed class ZDO
     public byte[] GetByteArray(int hash) => Get<byte[]>(hash, null);
 
     /// <summary>
-    /// Reads the values a peer sends: prefab, count, then a key hash, a type index and the value.
+    /// Reads the values a peer sends: prefab, count, then for each a key hash, a type (0 int, 1 long,
+    /// 2 float, 3 bool, 4 string, 5 byte array) and the value.
     /// </summary>
     internal void Load(ZPackage data)
     {
@@ -103,14 +103,10 @@ public sealed class ZDO
         for (int i = data.ReadInt(); i > 0; i--)
         {
             int hash = data.ReadInt();
-            values[hash] = Types[data.ReadByte()] switch
+            values[hash] = data.ReadByte() switch
             {
-                var t when t == typeof(int) => data.ReadInt(),
-                var t when t == typeof(long) => data.ReadLong(),
-                var t when t == typeof(float) => data.ReadSingle(),
-                var t when t == typeof(bool) => data.ReadBool(),
-                var t when t == typeof(string) => data.ReadString(),
-                _ => data.ReadByteArray(),
+                0 => data.ReadInt(), 1 => data.ReadLong(), 2 => data.ReadSingle(),
+                3 => data.ReadBool(), 4 => (object)data.ReadString(), _ => data.ReadByteArray(),
             };
         }
     }
