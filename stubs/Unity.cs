@@ -76,6 +76,7 @@ namespace UnityEngine
         public bool activeSelf { get; private set; } = true;
         public Transform transform { get; internal set; }
         public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        /// <summary>An object with no components yet, not even a Transform: a copy fills it.</summary>
         internal GameObject(string name, bool copy) { this.name = name; all.Add(this); }
         public GameObject(string name) : this(name, new Type[0]) { }
         /// <summary>A RectTransform in the list takes the Transform's place.</summary>
