@@ -16,7 +16,6 @@ World.Run(0.5f);
 var player = Player.m_localPlayer; var pack = player.GetInventory(); var gui = InventoryGui.instance;
 var names = new Dictionary<Container, string>();
 Container Chest(string name, float x, float z) { var c = World.Build("piece_chest_wood", new Vector3(x, 0, z)).GetComponent<Container>(); names[c] = name; return c; }
-ZDO Data(Container c) => c.GetComponent<ZNetView>().GetZDO();
 string Contents(Container c) => string.Join(", ", c.GetInventory().GetAllItems().GroupBy(i => i.m_dropPrefab.name).Select(g => g.Key + " x" + g.Sum(i => i.m_stack))) is { Length: > 0 } s ? s : "empty";
 void Open(Container c) { c.Interact(player, false, false); World.Frame(); }
 ItemDrop.ItemData Carried(string item) => pack.GetAllItems().First(i => i.m_dropPrefab.name == item);
@@ -60,12 +59,16 @@ foreach (var (chest, name) in names) Console.WriteLine($"  after   {name}: {Cont
 Open(stone);
 Console.WriteLine($"After the transfer the Stone chest opens: {stone.IsInUse() && InventoryGui.IsVisible()}");
 
-IEnumerable<(string Name, string State, Toggle Accept, Button Forget)> Rows() =>
-    Enumerable.Range(0, panel.Find("Inset border").Find("Viewport").Find("Rows").childCount)
-        .Select(i => panel.Find("Inset border").Find("Viewport").Find("Rows").GetChild(i))
-        .Where(row => row.gameObject.activeSelf)
-        .Select(row => Enumerable.Range(0, row.childCount).Select(row.GetChild).ToList())
-        .Select(parts => (parts.Select(p => p.GetComponent<Text>()).Where(t => t).First().text, parts.Select(p => p.GetComponent<Text>()).Where(t => t).Last().text,
-            parts.Select(p => p.GetComponent<Toggle>()).First(t => t), parts.Select(p => p.GetComponent<Button>()).First(b => b)));
+IEnumerable<(string Name, string State, Toggle Accept, Button Forget)> Rows()
+{
+    var rows = panel.Find("Inset border").Find("Viewport").Find("Rows");
+    foreach (var row in Enumerable.Range(0, rows.childCount).Select(rows.GetChild).Where(r => r.gameObject.activeSelf))
+    {
+        var parts = Enumerable.Range(0, row.childCount).Select(row.GetChild).ToList();
+        var texts = parts.Select(p => p.GetComponent<Text>()).Where(t => t).ToList();
+        yield return (texts.First().text, texts.Last().text, parts.Select(p => p.GetComponent<Toggle>()).First(t => t), parts.Select(p => p.GetComponent<Button>()).First(b => b));
+    }
+}
 
-static Rules RulesOf(Container c) => Rules.Decode(c.GetComponent<ZNetView>().GetZDO().GetString("hearthsort.rules.v1"));
+static ZDO Data(Container c) => c.GetComponent<ZNetView>().GetZDO();
+static Rules RulesOf(Container c) => Rules.Decode(Data(c).GetString("hearthsort.rules.v1"));
