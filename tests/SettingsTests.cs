@@ -1,3 +1,4 @@
+using UnityEngine;
 using Xunit;
 
 namespace HearthSort.Tests;
@@ -7,11 +8,14 @@ public class SettingsTests : Host
     [Fact]
     public void TheServersRangeBoundsTheSort()
     {
-        Plugin.Range.Value = 80;
-        Assert.Equal(50, Plugin.Range.Value);
-        Plugin.Range.Value = 8;
-        var near = Chest(6); Teach(near, "Stone");
-        var beyond = Chest(10); Teach(beyond, "Wood");
+        // A new world whose server range is set before the client's first Hello is answered.
+        World.Start();
+        var server = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+        server.Range.Value = 80;
+        Assert.Equal(50, server.Range.Value);
+        server.Range.Value = 30; World.Frame();
+        var near = Chest(25); Teach(near, "Stone");
+        var beyond = Chest(32); Teach(beyond, "Wood");
         var hub = Distributor(0, ("Stone", 10), ("Wood", 10));
         Sort(hub);
         Assert.Equal(11, Count(near, "Stone"));
