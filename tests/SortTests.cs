@@ -33,6 +33,22 @@ public class SortTests : Host
         var hub = Distributor(0); hub.GetInventory().AddItem(World.Item("Stone", 10, quality: 2)); hub.GetInventory().AddItem(World.Item("Stone", 10));
         Sort(hub);
         Assert.Equal(new[] { (1, 11), (2, 10) }, chest.GetInventory().GetAllItems().Select(i => (i.m_quality, i.m_stack)).OrderBy(s => s.m_quality));
+
+        for (int i = 0; i < 8; i++) chest.GetInventory().AddItem(World.Item("Wood", 50));
+        hub.GetInventory().AddItem(World.Item("Stone", 5, quality: 3));
+        Assert.Contains("[Message] Some matching stacks have different item data and cannot be combined. Remaining items stayed in the distributor.", Sort(hub));
+        Assert.Equal(5, Count(hub, "Stone"));
+    }
+
+    [Fact]
+    public void ABusyChestIsTriedOnceMoreThenReportedBusy()
+    {
+        var chest = Chest(3); Teach(chest, "Stone");
+        var hub = Distributor(0, ("Stone", 10));
+        chest.SetInUse(true);
+        Assert.Contains("[Message] Some storage was busy or changing owners. Remaining items stayed in the distributor.", Sort(hub));
+        Assert.Equal(10, Count(hub, "Stone"));
+        Assert.Contains("[Message] Sorted 10 items. Sorting complete.", Capture(() => { Open(hub); Gui.Hide(); World.Run(0.8f); chest.SetInUse(false); World.Run(2); }));
     }
 
     [Fact]
